@@ -110,7 +110,7 @@ namespace AppServer
                     int record;
                     while ((record = stream.ReadByte()) != 0x0C)
                     {
-                        if (record == 0x00) Read(stream, 2);            // version
+                        if (record == 0x00) Read(stream, 2); // version
                         else if (record == 0x01 || record == 0x03) Read(stream, 1); // mode, known encoding
                         else if (record == 0x02) Read(stream, ReadSize(stream)); // via
                         else return;
@@ -159,15 +159,7 @@ namespace AppServer
                     var parameter = parameters.First(p => p.Name == body.LocalName);
                     args[parameter.Position] = Serializer(parameter.ParameterType, parameter.Name).ReadObject(body);
                 }
-                object result;
-                try
-                {
-                    result = method.Invoke(session, args);
-                }
-                catch (TargetInvocationException ex)
-                {
-                    throw ex.InnerException;
-                }
+                var result = method.Invoke(session, BindingFlags.DoNotWrapExceptions, null, args, null);
                 return Message.CreateMessage(request.Version, method.GetCustomAttribute<OperationContractAttribute>().ReplyAction, new Body(method.Name + "Response", writer =>
                 {
                     if (method.ReturnType != typeof(void))
