@@ -2,6 +2,7 @@
 // over net.tcp as NetTcpBinding(SecurityMode.None) speaks it, with one Session object per
 // connection and one shared SQLite in-memory database.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -64,7 +65,7 @@ namespace AppServer
                 command.CommandText = sql;
                 for (int i = 0; values != null && i < values.Length; i++)
                     command.Parameters.AddWithValue("?" + (i + 1), values[i] ?? DBNull.Value);
-                var rows = new System.Collections.Generic.List<object[]>();
+                var rows = new List<object[]>();
                 using (var reader = command.ExecuteReader())
                 {
                     while ((count < 0 || rows.Count < count) && reader.Read())
@@ -148,6 +149,7 @@ namespace AppServer
             try
             {
                 var method = typeof(IKNmPcoseWCF).GetMethods().First(m => m.GetCustomAttribute<OperationContractAttribute>().Action == request.Headers.Action);
+                var operation = method.GetCustomAttribute<OperationContractAttribute>();
                 if (session.User == null && method.Name != "ProgramLogin")
                     throw new FaultException("Debe ingresar con ProgramLogin antes de usar el servidor");
                 var parameters = method.GetParameters();
@@ -160,7 +162,7 @@ namespace AppServer
                     args[parameter.Position] = Serializer(parameter.ParameterType, parameter.Name).ReadObject(body);
                 }
                 var result = method.Invoke(session, BindingFlags.DoNotWrapExceptions, null, args, null);
-                return Message.CreateMessage(request.Version, method.GetCustomAttribute<OperationContractAttribute>().ReplyAction, new Body(method.Name + "Response", writer =>
+                return Message.CreateMessage(request.Version, operation.ReplyAction, new Body(method.Name + "Response", writer =>
                 {
                     if (method.ReturnType != typeof(void))
                         Serializer(method.ReturnType, method.Name + "Result").WriteObject(writer, result);

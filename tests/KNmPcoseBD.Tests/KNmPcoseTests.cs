@@ -33,9 +33,7 @@ public class KNmPcoseTests
     [Fact]
     public void ConnectAndLogIn()
     {
-        var client = new KNmPcose();
-        client.Set_Appserver("localhost", server.Port.ToString());
-        Assert.Equal(0, client.ProgramLogin(new object[] { "ana", "secreto" }, out data, out error));
+        Assert.Equal(0, Connect(server, false).ProgramLogin(new object[] { "ana", "secreto" }, out data, out error));
         Assert.Equal(new object[] { "ana" }, data);
     }
 
