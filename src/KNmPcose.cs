@@ -65,9 +65,10 @@ namespace KNmPcoseBD
         #region IAppServer Members
 
         /// <summary>
-        /// A communication failure or timeout triggers exactly one reconnect and retry. The retry
-        /// runs outside any try block, so a second failure reaches the COM caller as the raw
-        /// exception rather than a COMException.
+        /// A communication failure triggers exactly one reconnect and retry. The retry runs outside
+        /// any try block, so a second failure reaches the COM caller as the raw exception rather
+        /// than a COMException. A timeout is not retried, since the server may already have
+        /// applied the updates; it is reported with the inactivity message.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -92,9 +93,7 @@ namespace KNmPcoseBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object o = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                return o == null ? DBNull.Value : o;
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -178,9 +177,8 @@ namespace KNmPcoseBD
             catch (System.ServiceModel.CommunicationException ex)
             {
                 InicializaServer();
-                // This is a single retry after reconnecting. Unlike AS_ApplyUpdates and
-                // AS_GetRecords, a timeout here is not retried; it is reported with the inactivity
-                // message.
+                // This is a single retry after reconnecting. Unlike AS_GetRecords, a timeout here is
+                // not retried; it is reported with the inactivity message.
                 return com.AS_DataRequest(ProviderName, data2);
             }
             catch (TimeoutException ex)
@@ -580,9 +578,10 @@ namespace KNmPcoseBD
 
 
         /// <summary>
-        /// A lost connection or timeout logs in again and runs the statement once more. The retry
-        /// is not guarded, so its failure propagates raw. A statement that reached the server
-        /// before the connection dropped can therefore run twice.
+        /// A lost connection logs in again and runs the statement once more. The retry is not
+        /// guarded, so its failure propagates raw. A statement that reached the server before the
+        /// connection dropped can therefore run twice. A timeout is not retried, since the server
+        /// may already have run the statement; it is reported with the inactivity message.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -613,13 +612,7 @@ namespace KNmPcoseBD
             }
             catch (TimeoutException ex)
             {
-                InicializaServer();
-                object[] varDatain2 = (object[])pDataIN;
-                object[] varDataout2;
-                int intReturn = com.EjecutarSQL(varDatain2, out varDataout2, out pStError);
-
-                pDataOUT = varDataout2;
-                return intReturn;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {

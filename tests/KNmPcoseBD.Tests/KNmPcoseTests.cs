@@ -1,5 +1,7 @@
 using System;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using KNmPcoseBD;
 using Xunit;
@@ -184,5 +186,25 @@ public class KNmPcoseTests
         Assert.Matches(@"^System\.\S+Exception  El tiempo de inactividad", Assert.Throws<COMException>(() => client.BuscarFechaServidor()).Message);
         client.Dispose();
         idle.Stop();
+    }
+
+    // A timeout can come after the server already ran the call, so running it again would repeat it.
+    [Fact]
+    public void TimeoutIsNotRetried()
+    {
+        var client = Connect(server);
+        client.EjecutarSQL(new object[] { "create table cuenta(x)" }, out data, out error);
+        client.EjecutarSQL(new object[] { "insert into cuenta with recursive c(x) as (select 1 union all select x + 1 from c where x < 600) select x from c" }, out data, out error);
+        client.EjecutarSQL(new object[] { "create table lentas(id)" }, out data, out error);
+        client.EjecutarSQL(new object[] { "create trigger lenta after insert on lentas begin select count(*) from cuenta a, cuenta b, cuenta c; end" }, out data, out error);
+        Action hurry = () => ((IContextChannel)typeof(KNmPcose).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client)).OperationTimeout = TimeSpan.FromMilliseconds(100);
+        hurry();
+        Assert.StartsWith("System.TimeoutException  El tiempo", Assert.Throws<COMException>(() => client.EjecutarSQL(new object[] { "insert into lentas values (1)" }, out data, out error)).Message);
+        client.EjecutarSQL(new object[] { "select count(*) from lentas" }, out data, out error);
+        Assert.Equal(new object[] { new object[] { 1L } }, data);
+        hurry();
+        Assert.StartsWith("System.TimeoutExceptionEl tiempo", Assert.Throws<COMException>(() => client.AS_ApplyUpdates("lentas", new object[] { new object[] { 2 } }, 0, out count, ref owner)).Message);
+        client.EjecutarSQL(new object[] { "select count(*) from lentas" }, out data, out error);
+        Assert.Equal(new object[] { new object[] { 2L } }, data);
     }
 }
