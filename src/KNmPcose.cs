@@ -55,9 +55,9 @@ namespace KNmPcoseBD
         {
             Set_Appserver(g_valueA, g_valueB);
 
-            // Only a result of 1 is treated as a failed login. A lost connection during the replay
-            // makes ProgramLogin return 0, so the caller's retry goes ahead on that channel.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+            // A result of 1 is a failed login. A lost connection during the replay returns 0 with
+            // the integer 0 in g_data_out, so that is thrown too and no retry runs without a login.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
             {
                 throw new COMException(g_Txterror);
             }
@@ -306,10 +306,11 @@ namespace KNmPcoseBD
 
         /// <summary>
         /// This stores the endpoint values for later reconnects and opens a new channel. The
-        /// previous channel is replaced without being closed.
+        /// previous channel is aborted before it is replaced.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
+            if (com != null) ((IClientChannel)com).Abort();
             g_valueA = valueA;
             g_valueB = valueB;
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmPcoseWCF>(valueA, valueB).Channel;
@@ -322,12 +323,12 @@ namespace KNmPcoseBD
             object[] v_data_out2;
             try
             {
-                // The payload is cached before the cast and the call, so a later reconnect replays
-                // it even if this attempt fails. A value that is not an object array ends in the
-                // generic catch as a COMException.
-                g_data_in = p_data_in;
+                // The payload is cached only when the server does not reject it, so a later
+                // reconnect replays the last accepted login. A value that is not an object array
+                // ends in the generic catch as a COMException.
                 v_data_in = (object[])p_data_in;
                 int v_int = com.ProgramLogin(v_data_in, out v_data_out2, out p_txtError);
+                if (v_int != 1) g_data_in = p_data_in;
                 p_data_out = v_data_out2;
                 return v_int;
             }
