@@ -112,7 +112,7 @@ namespace KNmPcoseBD
             if (CommandText == null) CommandText = "";
             if (Params is DBNull) Params = "";
             object[] varparams;
-            if (Params is object[] && !(Params is DBNull))
+            if (Params is object[])
                 varparams = (object[])Params;
             else
             {
@@ -522,8 +522,7 @@ namespace KNmPcoseBD
             {
                 object[] varDatain2 = (object[])pDataIN;
 
-                int intReturn = com.GenerarRMT(varDatain2);
-                return intReturn;
+                return com.GenerarRMT(varDatain2);
             }
             catch (System.ServiceModel.FaultException ex)
             {
